@@ -16,6 +16,7 @@ command -v pwsh >/dev/null || dotnet tool install --global PowerShell --version 
 
 dotnet build src -c Release -o out/app -nologo -v q
 dotnet build stubs/System.Management.Automation -c Release -o out/stubs -nologo -v q
+dotnet build stubs/SpeedServer -c Release -o out/stubs -nologo -v q
 gcc -shared -fPIC -O2 -Wall -o out/stubs/libuser32.dll.so stubs/user32.c
 
 if [ "${1:-}" = test ]; then
