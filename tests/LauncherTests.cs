@@ -22,7 +22,7 @@ namespace Lanvaria.Tests
             Run r = Run.Start(exe, home);
 
             Assert.True(r.ExitCode == 0, r.Err);
-            Assert.Contains("1 bestanden", r.Out);
+            Assert.StartsWith("1 bestanden", r.Out);
             string appDir = Path.Combine(home, "xdg", "CleanTool", "App");
             Assert.True(File.Exists(Path.Combine(appDir, "CleanTool.ps1")));
             Assert.True(File.Exists(Path.Combine(appDir, "CleanTool.ico")));
