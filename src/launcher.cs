@@ -596,16 +596,21 @@ namespace SyveNex
         public static volatile string Error = string.Empty;
         public static double Ping = -1, Down = -1, Up = -1, Live = -1;
         static long bytes;
+        static Thread worker;
         const double PingSec = 1.5, DownSec = 8, UpSec = 8;
 
         public static void Start(string baseUrl, string uploadUrl)
         {
+            // Een afgebroken vorige run eerst laten eindigen; anders leeft hij weer op zodra
+            // Cancel terug op false gaat.
+            if (Cancel && worker != null) worker.Join();
             // All results reset to -1 before the thread starts, so a caller polling Phase never
             // sees values from a previous run.
             Phase = "ping"; Error = string.Empty; Live = Up = Down = Ping = -1; Progress = 0; Cancel = false;
             Thread th = new Thread(delegate () { Run(baseUrl, uploadUrl); });
             th.IsBackground = true;
             th.Start();
+            worker = th;
         }
 
         static string Bust(string url)
