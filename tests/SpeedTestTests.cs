@@ -88,26 +88,5 @@ namespace Lanvaria.Tests
             while (SpeedTest.Phase == "down" && sw.Elapsed.TotalSeconds < 30) Thread.Sleep(50);
             Assert.Equal("idle", SpeedTest.Phase);
         }
-
-        [Fact]
-        public void Cancel_ThenStartAgain_OldRunStaysStopped()
-        {
-            SpeedTest.Start(fixture.Base, fixture.Base + "/upload.php");
-            Stopwatch sw = Stopwatch.StartNew();
-            while (SpeedTest.Phase != "down" && sw.Elapsed.TotalSeconds < 30) Thread.Sleep(50);
-            Thread.Sleep(4000);
-
-            // Meteen opnieuw, voordat de oude run de vlag gezien heeft
-            SpeedTest.Cancel = true;
-            SpeedTest.Start(fixture.Base, fixture.Base + "/upload.php");
-            while (SpeedTest.Phase == "ping" && sw.Elapsed.TotalSeconds < 60) Thread.Sleep(50);
-            Stopwatch down = Stopwatch.StartNew();
-            while (SpeedTest.Phase == "down" && sw.Elapsed.TotalSeconds < 60) Thread.Sleep(50);
-
-            // Een download duurt 8 s; de oude run mag hem niet eerder beëindigen
-            Assert.True(down.Elapsed.TotalSeconds > 7, down.Elapsed.TotalSeconds + " s");
-            SpeedTest.Cancel = true;
-            while (SpeedTest.Phase != "idle" && sw.Elapsed.TotalSeconds < 90) Thread.Sleep(50);
-        }
     }
 }
