@@ -87,12 +87,12 @@ internal static class Launcher
         }
 
         // Niet opnieuw verhoogd starten? (voor interne hulp-aanroepen)
-        bool headless = false;
+        bool noElevate = false;
         // --no-elevate must come first among the remaining arguments; it is stripped so it never
         // reaches the script.
         if (args.Length > 0 && args[0] == "--no-elevate")
         {
-            headless = true;
+            noElevate = true;
             var rest = new string[args.Length - 1];
             Array.Copy(args, 1, rest, 0, rest.Length);
             args = rest;
@@ -100,7 +100,7 @@ internal static class Launcher
 
         // Zonder Administrator-rechten: herstart verhoogd via UAC. Weigert de gebruiker
         // of mislukt het, dan gaat Lanvaria gewoon verder in dit proces.
-        if (!headless && !IsElevated())
+        if (!noElevate && !IsElevated())
         {
             try
             {
@@ -124,22 +124,22 @@ internal static class Launcher
         bool quiet = args.Length > 0;
         try
         {
-            string script = Assembly.GetExecutingAssembly().Location;
+            string exe = Assembly.GetExecutingAssembly().Location;
             var argLine = new StringBuilder();
             foreach (string a in args) argLine.Append(' ').Append(PsQuote(a));
             string extra = argLine.ToString();
 
             // Ruim vorige update-versie (.old) op.
-            try { if (File.Exists(script + ".old")) File.Delete(script + ".old"); } catch { }
+            try { if (File.Exists(exe + ".old")) File.Delete(exe + ".old"); } catch { }
             // Ruim achtergebleven .old- en .update-bestanden naast de exe op.
             try
             {
-                string dir = Path.GetDirectoryName(script), name = Path.GetFileName(script);
+                string dir = Path.GetDirectoryName(exe), name = Path.GetFileName(exe);
                 // The pattern matches name.*.old, e.g. Lanvaria.exe.1.old, and is separate from the
                 // plain .old handled above.
                 foreach (string f in Directory.GetFiles(dir, name + ".*.old"))
                     try { File.Delete(f); } catch { }
-                foreach (string f in Directory.GetFiles(dir, Path.GetFileNameWithoutExtension(script) + ".*.update"))
+                foreach (string f in Directory.GetFiles(dir, Path.GetFileNameWithoutExtension(exe) + ".*.update"))
                     try { File.Delete(f); } catch { }
             }
             catch { }
@@ -147,12 +147,12 @@ internal static class Launcher
             try
             {
                 foreach (string f in Directory.GetFiles(Path.GetTempPath(), "Lanvaria_*.exe"))
-                    if (!String.Equals(f, script, StringComparison.OrdinalIgnoreCase))
+                    if (!String.Equals(f, exe, StringComparison.OrdinalIgnoreCase))
                         try { File.Delete(f); } catch { }
             }
             catch { }
 
-            string exeDir = Path.GetDirectoryName(script);
+            string exeDir = Path.GetDirectoryName(exe);
             string localScript = Path.Combine(exeDir, "CleanTool.ps1");
             // Als de .ps1 ontbreekt (alleen de .exe is weggekopieerd), pak hem uit
             // naar %LocalAppData%\CleanTool\App.
@@ -166,7 +166,7 @@ internal static class Launcher
             }
 
             // Geef de .exe-locatie door aan het script.
-            Environment.SetEnvironmentVariable("LANVARIA_EXE", script);
+            Environment.SetEnvironmentVariable("LANVARIA_EXE", exe);
 
             // Werk naar de map van het script zodat bijbehorende bestanden gevonden worden.
             Environment.CurrentDirectory = Path.GetDirectoryName(localScript);
