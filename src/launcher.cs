@@ -481,7 +481,7 @@ internal class Splash : Form
         base.OnHandleCreated(e);
         // Attribute 33 is passed with value 2; on systems that do not support it the call just
         // returns an error code.
-        try { int dark = 2; DwmSetWindowAttribute(Handle, 33, ref dark, 4); } catch { } // afgeronde hoeken waar beschikbaar (Win11)
+        try { int round = 2; DwmSetWindowAttribute(Handle, 33, ref round, 4); } catch { } // afgeronde hoeken waar beschikbaar (Win11)
     }
 
     protected override void OnShown(EventArgs e)
