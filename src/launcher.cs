@@ -201,7 +201,7 @@ internal static class Launcher
             Exception inner = ex;
             // Reflection calls wrap script failures in TargetInvocationException; unwrapping shows
             // the user the real message instead of the generic wrapper text.
-            while (inner is System.Reflection.TargetInvocationException && inner.InnerException != null)
+            while (inner is TargetInvocationException && inner.InnerException != null)
                 inner = inner.InnerException;
             if (!quiet)
                 MessageBoxW(IntPtr.Zero, "Lanvaria kon niet starten:\n\n" + inner.Message, "Lanvaria", 16u);
@@ -386,8 +386,8 @@ internal static class Launcher
                 object proxy = rsType.GetProperty("SessionStateProxy").GetValue(rs, null);
                 // The script's exit code is read back from $LASTEXITCODE after Invoke; a failed
                 // lookup or a null variable leaves rc at 0.
-                object lecV = proxy.GetType().GetMethod("GetVariable", new Type[] { typeof(string) }).Invoke(proxy, new object[] { "LASTEXITCODE" });
-                if (lecV != null) rc = Convert.ToInt32(lecV);
+                object lastExitCode = proxy.GetType().GetMethod("GetVariable", new Type[] { typeof(string) }).Invoke(proxy, new object[] { "LASTEXITCODE" });
+                if (lastExitCode != null) rc = Convert.ToInt32(lastExitCode);
             }
             catch { }
             try { ((IDisposable)ps).Dispose(); } catch { }
