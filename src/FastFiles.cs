@@ -76,19 +76,19 @@ namespace SyveNex
 
         public static long[] Measure(string root, string filter, bool recurse, int minAgeDays, string[] exclude)
         {
-            long m = 0, b = 0;
+            long count = 0, bytes = 0;
             foreach (var f in Collect(root, filter, recurse, minAgeDays, exclude))
             {
                 // Files that vanish or become unreadable after listing are left out of both
                 // counts.
-                try { b += f.Length; m++; } catch { }
+                try { bytes += f.Length; count++; } catch { }
             }
-            return new long[] { m, b };
+            return new long[] { count, bytes };
         }
 
         public static long[] Delete(string root, string filter, bool recurse, int minAgeDays, string[] exclude)
         {
-            long m = 0, b = 0, errs = 0;
+            long count = 0, bytes = 0, errs = 0;
             foreach (var f in Collect(root, filter, recurse, minAgeDays, exclude))
             {
                 if (Cancel) break;
@@ -99,14 +99,14 @@ namespace SyveNex
                     // A read-only file refuses deletion until the flag is cleared.
                     if ((f.Attributes & FileAttributes.ReadOnly) != 0) f.Attributes = FileAttributes.Normal;
                     f.Delete();
-                    m++;
-                    b += sz;
+                    count++;
+                    bytes += sz;
                 }
                 catch { errs++; }
             }
             // Skipped after cancellation so a partial run leaves folders alone.
             if (recurse && !Cancel) RemoveEmptyDirs(root, minAgeDays);
-            return new long[] { m, b, errs };
+            return new long[] { count, bytes, errs };
         }
 
         public static void RemoveEmptyDirs(string root, int minAgeDays)
